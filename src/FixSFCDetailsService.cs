@@ -204,13 +204,15 @@ namespace FixSFCDetailsSvc {
 
                 try {
                     string sysDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+                    if (string.IsNullOrEmpty(sysDir))
+                        sysDir = Environment.GetEnvironmentVariable("windir");
                     IEnumerable<string> fileList = new FileScanner(sysDir).ScanFiles();
                     string fileName = string.Empty;
                     List<string> fileListDic = null;
                     string newPath = string.Empty;
 
                     foreach (string sysFilePath in fileList) {
-                        fileName = sysFilePath.Substring(sysFilePath.LastIndexOf("\\") + 1).ToLower();
+                        fileName = Path.GetFileName(sysFilePath).ToLower();
                         newPath = CommonUtil.ToLongPath(sysFilePath);
                         if (!localSysFilesDic.TryGetValue(fileName, out fileListDic)) {
                             fileListDic = new List<string>();
