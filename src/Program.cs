@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Threading;
 using System.Windows.Forms;
 using FixSFCDetailsSvc.Properties;
 
@@ -59,6 +60,20 @@ namespace FixSFCDetailsSvc
                     FixSFCDetailsService.RunningAsService = false;
                     ss.StartService(args);
                     Console.WriteLine("Press Q to quit");
+                    // Reads the console and ends the message loop below on q or Q; at the end of
+                    // input it just stops reading.
+                    new Thread(() =>
+                    {
+                        int key;
+                        while ((key = Console.Read()) != -1)
+                        {
+                            if (key == 'q' || key == 'Q')
+                            {
+                                Application.Exit();
+                                return;
+                            }
+                        }
+                    }) { IsBackground = true }.Start();
                     // Runs a message loop with no form, so this blocks until something calls
                     // Application.Exit; StopService runs only after that.
                     Application.Run();
