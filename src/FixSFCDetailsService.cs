@@ -569,7 +569,7 @@ namespace FixSFCDetailsSvc {
                             }
                             else {
                                 List<string> fListDic = new List<string>();
-                                if (localSysFilesDic.TryGetValue(corruptedFiles1.fileInfoList[i].FileName, out fListDic)) {
+                                if (localSysFilesDic.TryGetValue(corruptedFiles1.fileInfoList[i].FileName.ToLower(), out fListDic)) {
                                     foreach (var srcFullPath in fListDic) {
                                         if (CommonUtil.CompareBase64Sha256(srcFullPath, corruptedFiles1.fileInfoList[i].SrcFileHash)) {
                                             corruptedFile.CorruptedFullPath = corruptedFiles1.fileInfoList[i].CorruptedFullPath;

@@ -25,7 +25,8 @@ namespace FixSFCDetailsSvc.Tests {
             int port = LibraryTests.FreePort();
 
             byte[] intactA = { 1, 2, 3 }, intactB = { 4, 5, 6 };
-            string pathA = Path.Combine(filesDir, "a.dll"), pathB = Path.Combine(filesDir, "b.dll");
+            string pathA = Path.Combine(filesDir, "a.dll"), pathB = Path.Combine(filesDir, "B.dll");
+            // The report names B.dll in its own case; the cache keeps names in lower case.
             string copyB = Path.Combine(winDir, "system32", "b.dll");
             File.WriteAllBytes(pathA, intactA);
             File.WriteAllBytes(pathB, new byte[] { 9, 9 });
@@ -37,7 +38,7 @@ namespace FixSFCDetailsSvc.Tests {
             File.WriteAllText(Path.Combine(fixedDir, SettingManager.UrlsXmlName), "<Urls><ServerIP>127.0.0.1:" + port + "</ServerIP></Urls>");
             File.WriteAllBytes(Path.Combine(fixedDir, SettingManager.UploadNotFixedResFlagFile), new byte[] { 11 });
             File.WriteAllLines(Path.Combine(SettingManager.NotFixedResDir, SettingManager.NotFixedResFileNameTmp),
-                new[] { "a.dll||" + pathA + "||" + hashA, "b.dll||" + pathB + "||" + hashB });
+                new[] { "a.dll||" + pathA + "||" + hashA, "B.dll||" + pathB + "||" + hashB });
             Environment.SetEnvironmentVariable("windir", winDir);
 
             FixSFCDetailsService service = null;
