@@ -636,6 +636,7 @@ namespace FixSFCDetailsSvc {
                                 Properties.Settings.Default.LastMillis = lastMillis;
                                 Properties.Settings.Default.Save();
                             }
+                            postOk = true;
                         }
                     }
                     catch (Exception ex) {
