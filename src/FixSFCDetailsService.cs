@@ -139,7 +139,7 @@ namespace FixSFCDetailsSvc {
                 minInterval = randow.Next(5, 60) * 1000;
                 curInterval = minInterval;
 
-                if (source == null)
+                if (source == null || source.IsCancellationRequested)
                     source = new CancellationTokenSource();
 
                 if (concurrentQNotFixedRes == null)
