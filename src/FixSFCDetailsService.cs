@@ -232,7 +232,7 @@ namespace FixSFCDetailsSvc {
                     log.ErrorException("Func cacheLocalSysFiles" + ex.Message, ex);
                 }
             };
-            Task t = Task.Factory.StartNew(action, source.Token);
+            Task.Factory.StartNew(action, source.Token);
         }
 
         private void createDirs() {
@@ -289,7 +289,7 @@ namespace FixSFCDetailsSvc {
                     Thread.Sleep(1000);
                 }
             };
-            Task t = Task.Factory.StartNew(action, source.Token);
+            Task.Factory.StartNew(action, source.Token);
         }
 
         private void updateUrl3TimesPerOneDay() {
@@ -321,7 +321,7 @@ namespace FixSFCDetailsSvc {
 
         private void checkNotFixedResAsync() {
             Action<object> action = checkNotFixedRes;
-            Task t = Task.Factory.StartNew(action, source.Token);
+            Task.Factory.StartNew(action, source.Token);
         }
 
         private void checkNotFixedRes(object obj) {
@@ -609,7 +609,7 @@ namespace FixSFCDetailsSvc {
                     Thread.Sleep(500);
                 }
             };
-            Task t = Task.Factory.StartNew(action, source.Token);
+            Task.Factory.StartNew(action, source.Token);
         }
 
         private void uploadSrcAsync() {
@@ -621,7 +621,7 @@ namespace FixSFCDetailsSvc {
                     try {
                         FixMessage message = null;
                         if (concurrentQUploadSrcFile.TryDequeue(out srcList)) {
-                            string corruptedGuid = (string)srcList.First();
+                            string corruptedGuid = srcList.First();
                             corruptedGuid = corruptedGuid.Substring(corruptedGuid.LastIndexOf("\\") + 1).Split('_')[0];
                             log.Debug("corruptedGuid = " + corruptedGuid);
                             string url = NetUtil.ComposeUrl(NetUtil.UPLOAD_SRC_FILE);
@@ -649,7 +649,7 @@ namespace FixSFCDetailsSvc {
                     Thread.Sleep(500);
                 }
             };
-            Task t = Task.Factory.StartNew(action, source.Token);
+            Task.Factory.StartNew(action, source.Token);
         }
 
         private int corruptedFileIntoQueue(string jsonStr, ref ConcurrentQueue<CorruptedFiles> concurrentQ) {
@@ -657,8 +657,8 @@ namespace FixSFCDetailsSvc {
             int ret = 0;
             try {
                 CorruptedFileOri corruptedFileOri = JsonUtil.JsonDeserialize<CorruptedFileOri>(jsonStr);
-                CorruptedFile corruptedFile; corruptedFile = default(CorruptedFile);
-                CorruptedFiles corruptedFiles; corruptedFiles = default(CorruptedFiles);
+                CorruptedFile corruptedFile = default(CorruptedFile);
+                CorruptedFiles corruptedFiles = default(CorruptedFiles);
                 corruptedFiles.fileInfoList = new List<CorruptedFile>();
                 corruptedFiles.CorruptedGuid = corruptedFileOri.CorruptedGuid;
 
