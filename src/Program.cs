@@ -107,17 +107,16 @@ namespace FixSFCDetailsSvc
         {
             try
             {
-                string exchangeSvcName = Assembly.GetExecutingAssembly().GetName().Name;
+                string eventSourceName = Assembly.GetExecutingAssembly().GetName().Name;
                 
                 // write log to event log 
-                EventLog eventLog = new EventLog();
                 // Creating a source needs administrative rights; any failure is swallowed by the
                 // outer catch.
-                if (!EventLog.SourceExists(exchangeSvcName)) 
+                if (!EventLog.SourceExists(eventSourceName)) 
                 { 
-                    EventLog.CreateEventSource(exchangeSvcName, "Application");  
+                    EventLog.CreateEventSource(eventSourceName, "Application");  
                 }
-                EventLog.WriteEntry(exchangeSvcName, e.ExceptionObject.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry(eventSourceName, e.ExceptionObject.ToString(), EventLogEntryType.Error);
 
                 // write log to log file
                 Log.Fatal(
@@ -130,7 +129,7 @@ namespace FixSFCDetailsSvc
                 {
                     Log.FatalException("Exception details", ex);
 
-                    EventLog.WriteEntry(exchangeSvcName, ex.ToString(), EventLogEntryType.Error);
+                    EventLog.WriteEntry(eventSourceName, ex.ToString(), EventLogEntryType.Error);
                 }
                 else
                 {
