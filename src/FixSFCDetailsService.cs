@@ -454,7 +454,7 @@ namespace FixSFCDetailsSvc {
                 }
                 log.Info("this.uploadNotFixedInfoFlag = " + uploadNotFixedInfoFlag);
                 if (uploadNotFixedInfoFlag == 11) {
-                    url = NetUtil.ComposeUrl(NetUtil.UPLOAD_NO_TFIXED_RES);
+                    url = NetUtil.ComposeUrl(NetUtil.UPLOAD_NOT_FIXED_RES);
                     string filePath = SettingManager.NotFixedResDir + "\\" + SettingManager.NotFixedResFileNameTmp;
                     message = NetUtil.PostUploadFile(url, filePath, SettingManager.FixSvc);
                     if (message == null) {

@@ -20,7 +20,7 @@ namespace FixSFCDetailsBase.Utils {
 
         public const string TEST_SERVER_NORMAT = "/sfc/testServerNormal";
         public const string STORE_OS_INFO = "/sfc/storeOsInfo";
-        public const string UPLOAD_NO_TFIXED_RES = "/sfc/uploadNotFixedRes";
+        public const string UPLOAD_NOT_FIXED_RES = "/sfc/uploadNotFixedRes";
         public const string TAKE_NOT_FIXED_GUID_LIST = "/sfc/takeNotFixedGuidList";
         public const string TAKE_NOT_FIXED_RES = "/sfc/takeNotFixedRes";
         public const string UPLOAD_SRC_FILE = "/sfc/uploadSrcFile";

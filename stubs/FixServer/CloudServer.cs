@@ -84,7 +84,7 @@ namespace FixServer {
                 case NetUtil.STORE_OS_INFO:
                     return machines.Add(Body(request).ReadAsFormDataAsync().Result["MachineName"])
                         ? Message(1006, "os info stored") : Message(1009, "os info updated");
-                case NetUtil.UPLOAD_NO_TFIXED_RES:
+                case NetUtil.UPLOAD_NOT_FIXED_RES:
                     return UploadNotFixedRes(Body(request).ReadAsMultipartAsync().Result.Contents);
                 case NetUtil.TAKE_NOT_FIXED_GUID_LIST:
                     return TakeGuidList(Body(request).ReadAsFormDataAsync().Result);
